@@ -1,0 +1,176 @@
+using System.Text.RegularExpressions;
+using ModelReplacement.AvatarBodyUpdater;
+using UnityEngine;
+
+namespace SquadPlayermodels.Tests;
+
+[Collection("Game")]
+public class DressPlayerTests
+{
+    const int Orange = 0, Green = 1, Hazard = 2;
+
+    static void AssertSameDirection(Vector3 expected, Vector3 actual)
+        => Assert.True(Vector3.Dot(expected.normalized, actual.normalized) > 0.9999f, $"{expected} != {actual}");
+
+    [Fact]
+    public void WearingTheSuitGivesThePlayerACopyOfTheBuiltAlignedAndFittedModel()
+    {
+        var game = new Game();
+        game.AddModel("sample", null);
+        var player = game.StartRound();
+        var log = Game.CaptureLog();
+
+        UnlockableSuit.SwitchSuitForPlayer(player, Green, false);
+
+        var copy = player.GetComponent<SquadModel000>().replacementModel;
+        var template = GameObject.Find("SquadModel_sample");
+        Assert.NotSame(template, copy);
+        Assert.Equal((-2000f, 1f), (template.transform.position.y, template.transform.localScale.x));
+        Assert.All(template.GetComponentsInChildren<Renderer>(true), r => Assert.True(r.forceRenderingOff));
+        Assert.All(copy.GetComponentsInChildren<Renderer>(true), r => Assert.False(r.forceRenderingOff));
+
+        var info = copy.GetComponent<SquadModelInfo>();
+        Assert.Equal("sample", info.ModelId);
+        Assert.InRange(info.HipsHeight, 1f, info.HeadHeight);
+        Assert.True(copy.GetComponent<OffsetBuilder>().GenerateViewModel);
+        var avatar = copy.GetComponent<Animator>().avatar;
+        Assert.True(avatar.isValid && avatar.isHuman);
+        Assert.Equal(41, copy.GetComponentsInChildren<RotationOffset>(true).Length);
+
+        var skinned = Assert.Single(copy.GetComponentsInChildren<SkinnedMeshRenderer>(true));
+        var body = Assert.Single(skinned.sharedMaterials);
+        var albedo = body.GetTexture("_BaseColorMap");
+        Assert.Equal(("body", "HDRP/Lit", 8, 8), (body.name, body.shader.name, albedo.width, albedo.height));
+        Assert.Equal(1, skinned.sharedMesh.subMeshCount);
+
+        var lc = LcRestPose.FromRenderer(player.thisPlayerModel);
+        var bones = copy.GetComponentsInChildren<Transform>(true).ToDictionary(t => t.name);
+        Vector3 Segment(string from, string to)
+            => copy.transform.InverseTransformPoint(bones[to].position) - copy.transform.InverseTransformPoint(bones[from].position);
+        AssertSameDirection(lc.Position("shin.L") - lc.Position("thigh.L"), Segment("Bip01_L_Thigh", "Bip01_L_Calf"));
+        AssertSameDirection(lc.Position("arm.L_lower") - lc.Position("arm.L_upper"), Segment("Bip01_L_UpperArm", "Bip01_L_Forearm"));
+
+        var lcBones = player.thisPlayerModel.bones.ToDictionary(b => b.name);
+        var head = lcBones["spine.004"].position.y - (lcBones["foot.L"].position.y + lcBones["foot.R"].position.y) / 2;
+        Assert.Equal(head / info.HeadHeight, copy.transform.localScale.x, 5);
+        Assert.True(copy.GetComponent<OffsetBuilder>().rootPositionOffset.sqrMagnitude > 0);
+        Assert.Matches(@"Built model sample in \d+\.\d\ds", log.ToString());
+        Assert.Matches(@"sample: world/rest 1, head 1\.5, scale [\d.]+, hips raise -?[\d.]+", log.ToString());
+
+        UnlockableSuit.SwitchSuitForPlayer(player, Orange, false);
+        Assert.Null(player.GetComponent<SquadModel000>());
+        Assert.True(copy == null);
+        UnlockableSuit.SwitchSuitForPlayer(player, Green, false);
+        var fresh = player.GetComponent<SquadModel000>().replacementModel;
+        Assert.True(fresh != null && !ReferenceEquals(fresh, copy));
+        Assert.Single(Regex.Matches(log.ToString(), "Built model"));
+    }
+
+    [Fact]
+    public void EachModelBuildsOnceAndModelScaleScalesTheFit()
+    {
+        var game = new Game();
+        game.AddModel("one", Game.Model("scale-one", "Green suit"));
+        game.AddModel("two", Game.Model("scale-two", "Hazard suit"));
+        var log = Game.CaptureLog();
+        var player = game.StartRound();
+        foreach (var suit in new[] { Green, Hazard, Green, Hazard })
+            UnlockableSuit.SwitchSuitForPlayer(player, suit, false);
+        Assert.Single(Regex.Matches(log.ToString(), "Built model scale-one"));
+        Assert.Single(Regex.Matches(log.ToString(), "Built model scale-two"));
+        var scale = player.GetComponent<SquadModel001>().replacementModel.transform.localScale.x;
+
+        File.WriteAllText(game.ConfigFile, File.ReadAllText(game.ConfigFile).Replace("ModelScale = 1", "ModelScale = 2"));
+        player = game.StartRound();
+        UnlockableSuit.SwitchSuitForPlayer(player, Hazard, false);
+        Assert.Equal(2 * scale, player.GetComponent<SquadModel001>().replacementModel.transform.localScale.x, 5);
+    }
+
+    [Fact]
+    public void AFailedFitIsLoggedAndTheReplacementStays()
+    {
+        var game = new Game();
+        game.AddModel("m", Game.Model("unfit", "Green suit"));
+        var player = game.StartRound();
+        var bones = player.thisPlayerModel.bones;
+        for (int i = 0; i < bones.Length; i++)
+            if (bones[i].name.StartsWith("foot.")) bones[i] = null;
+        var log = Game.CaptureLog();
+
+        UnlockableSuit.SwitchSuitForPlayer(player, Green, false);
+
+        Assert.Contains("Could not fit Squad model to player: System.Collections.Generic.KeyNotFoundException", log.ToString());
+        Assert.True(player.GetComponent<SquadModel000>().replacementModel != null);
+    }
+
+    static Material[] BuildMaterials(Game game, string dir)
+    {
+        var model = ModelBuilder.Build(ModelDefinition.Load(dir), game.StartRound().thisPlayerModel);
+        var skinned = Assert.Single(model.GetComponentsInChildren<SkinnedMeshRenderer>(true));
+        Assert.Equal(skinned.sharedMaterials.Length, skinned.sharedMesh.subMeshCount);
+        return skinned.sharedMaterials;
+    }
+
+    [Fact]
+    public void HiddenSubmeshesAreLeftOutAndTheFirstOfDuplicateDefinitionsCounts()
+    {
+        var game = new Game();
+        var dir = game.AddModel("subs", """
+            { "id": "subs", "materials": [ { "name": "body", "color": [1, 0, 0] }, { "name": "body", "hidden": true },
+                                           { "name": "gear", "hidden": true } ] }
+            """);
+        new SqpmWriter { Submeshes = [("gear", [0, 1, 2]), ("extra", [3, 4, 5]), ("body", [0, 1, 2])] }.Save(Path.Combine(dir, "model.sqpm"));
+
+        var materials = BuildMaterials(game, dir);
+
+        Assert.Equal(["SquadDefault", "body"], materials.Select(m => m.name));
+        var c = materials[1].color;
+        Assert.Equal((1f, 0f, 0f, 1f), (c.r, c.g, c.b, c.a));
+    }
+
+    [Fact]
+    public void AMissingPelvisFailsTheBuildAndAMissingFingerOnlyInvalidatesTheAvatar()
+    {
+        var game = new Game();
+        string Without(string id, string bone)
+        {
+            var dir = game.AddModel(id, Game.Model(id, "Green suit"));
+            var writer = new SqpmWriter();
+            writer.Bones.RemoveAll(b => b.Name == bone);
+            writer.Save(Path.Combine(dir, "model.sqpm"));
+            return dir;
+        }
+        var noPelvis = Without("no-pelvis", "Bip01_Pelvis");
+        var noFinger = Without("no-finger", "Bip01_L_Finger12");
+        var player = game.StartRound();
+        var log = Game.CaptureLog();
+
+        Assert.Throws<KeyNotFoundException>(() => ModelBuilder.Build(ModelDefinition.Load(noPelvis), player.thisPlayerModel));
+        Assert.NotNull(ModelBuilder.Build(ModelDefinition.Load(noFinger), player.thisPlayerModel));
+        Assert.Contains("Humanoid avatar for SquadModel_no-finger is invalid (valid=False, human=False)", log.ToString());
+    }
+
+    [Fact]
+    public void ATextureLoadsOncePerColourSpaceAndBadBytesGiveWhite()
+    {
+        var game = new Game();
+        var dir = game.AddModel("tex", """
+            { "id": "tex", "materials": [ { "name": "body", "albedo": "body.png", "normal": "body.png" },
+                                          { "name": "gear", "albedo": "body.png", "mask": "body.png" },
+                                          { "name": "extra", "albedo": "bad.png" } ] }
+            """);
+        File.WriteAllText(Path.Combine(dir, "bad.png"), "not an image");
+        new SqpmWriter { Submeshes = [("body", [0, 1, 2]), ("gear", [3, 4, 5]), ("extra", [0, 1, 2])] }.Save(Path.Combine(dir, "model.sqpm"));
+        var log = Game.CaptureLog();
+
+        var m = BuildMaterials(game, dir);
+
+        var srgb = m[0].GetTexture("_BaseColorMap");
+        var linear = m[0].GetTexture("_NormalMap");
+        Assert.Same(srgb, m[1].GetTexture("_BaseColorMap"));
+        Assert.Same(linear, m[1].GetTexture("_MaskMap"));
+        Assert.NotSame(srgb, linear);
+        Assert.Same(Texture2D.whiteTexture, m[2].GetTexture("_BaseColorMap"));
+        Assert.Contains($"Could not load texture {Path.Combine(dir, "bad.png")}", log.ToString());
+    }
+}
