@@ -58,7 +58,6 @@ public static class Paths
 
 public sealed class PluginInfo
 {
-    public BepInPlugin Metadata { get; internal set; }
     /// <summary>Path of the DLL that holds the plug-in.</summary>
     public string Location { get; internal set; }
 }
@@ -100,7 +99,7 @@ public static class Chainloader
     public static BaseUnityPlugin LoadPlugin(Type type, string location)
     {
         var meta = type.GetCustomAttribute<BepInPlugin>();
-        PluginInfos[meta.GUID] = new PluginInfo { Metadata = meta, Location = location };
+        PluginInfos[meta.GUID] = new PluginInfo { Location = location };
         Log.LogInfo($"Loading [{meta.Name} {meta.Version}]");
         var go = new GameObject(meta.Name);
         UnityEngine.Object.DontDestroyOnLoad(go);

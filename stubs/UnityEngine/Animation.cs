@@ -8,7 +8,7 @@ namespace UnityEngine;
 
 public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms, CullCompletely }
 
-public sealed class Animator : Behaviour
+public sealed class Animator : Component
 {
     readonly Dictionary<string, int> _integers = [];
 

@@ -1,5 +1,5 @@
-// Stand-in for the Unity engine's object model: Object, GameObject, Component, Behaviour,
-// MonoBehaviour and Transform (a real transform hierarchy), coroutines, the clock and the frame loop.
+// Stand-in for the Unity engine's object model: Object, GameObject, Component, MonoBehaviour
+// and Transform (a real transform hierarchy), coroutines, the clock and the frame loop.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -174,12 +174,7 @@ public class Component : Object
     public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
 }
 
-public class Behaviour : Component
-{
-    public bool enabled { get; set; } = true;
-}
-
-public class MonoBehaviour : Behaviour
+public class MonoBehaviour : Component
 {
     /// <summary>Runs the routine to its first yield now, then a step each frame.</summary>
     public Coroutine StartCoroutine(IEnumerator routine)

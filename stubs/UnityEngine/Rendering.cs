@@ -220,7 +220,7 @@ public sealed class RenderTexture : Texture
     public void Release() { }
 }
 
-public sealed class Camera : Behaviour
+public sealed class Camera : Component
 {
     public float fieldOfView { get; set; } = 60f;
     public float nearClipPlane { get; set; } = 0.3f;
