@@ -87,7 +87,6 @@ public static class Chainloader
     public static void Start(string gameRoot)
     {
         Paths.SetGameRoot(gameRoot);
-        Directory.CreateDirectory(Paths.ConfigPath);
         Directory.CreateDirectory(Paths.PluginPath);
         foreach (var dll in Directory.GetFiles(Paths.PluginPath, "*.dll", SearchOption.AllDirectories).OrderBy(f => f, StringComparer.Ordinal))
             foreach (var type in Assembly.LoadFrom(dll).GetTypes()
