@@ -12,6 +12,11 @@ public class DressPlayerTests
     static void AssertSameDirection(Vector3 expected, Vector3 actual)
         => Assert.True(Vector3.Dot(expected.normalized, actual.normalized) > 0.9999f, $"{expected} != {actual}");
 
+    static Vector3 Bone(GameObject model, string name) => model.GetComponentsInChildren<Transform>(true).First(t => t.name == name).position;
+
+    /// <summary>The height of the midpoint of the model's feet; the player's feet stand at 0.1.</summary>
+    static float FeetHeight(GameObject model) => (Bone(model, "Bip01_L_Foot").y + Bone(model, "Bip01_R_Foot").y) / 2;
+
     [Fact]
     public void WearingTheSuitGivesThePlayerACopyOfTheBuiltAlignedAndFittedModel()
     {
@@ -55,11 +60,19 @@ public class DressPlayerTests
         Assert.Equal(head / info.HeadHeight, copy.transform.localScale.x, 5);
         Assert.True(copy.GetComponent<OffsetBuilder>().rootPositionOffset.sqrMagnitude > 0);
         Assert.Matches(@"Built model sample in \d+\.\d\ds", log.ToString());
-        Assert.Matches(@"sample: world/rest 1, head 1\.5, scale [\d.]+, hips raise -?[\d.]+", log.ToString());
+        Assert.Matches(@"sample: world/rest 1, head 1\.5, scale [\d.]+, hips raise -0\.041", log.ToString());
+        Assert.Equal(0.959f, Bone(copy, "Bip01_Pelvis").y, 3);
+        Assert.Equal(0.1f, FeetHeight(copy), 4);
+        var viewModel = player.GetComponent<SquadModel000>().replacementViewModel;
+        Assert.Equal("SquadModel_sample", viewModel.name);
+        Assert.NotSame(copy, viewModel);
+        Assert.All(viewModel.GetComponentsInChildren<Renderer>(true), r => Assert.False(r.forceRenderingOff));
+        Assert.False(player.thisPlayerModelArms.enabled);
 
         UnlockableSuit.SwitchSuitForPlayer(player, Orange, false);
         Assert.Null(player.GetComponent<SquadModel000>());
-        Assert.True(copy == null);
+        Assert.True(copy == null && viewModel == null);
+        Assert.True(player.thisPlayerModelArms.enabled);
         UnlockableSuit.SwitchSuitForPlayer(player, Green, false);
         var fresh = player.GetComponent<SquadModel000>().replacementModel;
         Assert.True(fresh != null && !ReferenceEquals(fresh, copy));
@@ -71,19 +84,31 @@ public class DressPlayerTests
     {
         var game = new Game();
         game.AddModel("one", Game.Model("scale-one", "Green suit"));
-        game.AddModel("two", Game.Model("scale-two", "Hazard suit"));
+        // The second model has longer legs and a shorter upper body than the sample.
+        var writer = new SqpmWriter();
+        writer.Bones = [.. writer.Bones.Select(b => (b.Name, b.Parent, b.Position with { z = b.Position.z < 95 ? b.Position.z * 1.3f : 123.5f + (b.Position.z - 95) * 0.8f }))];
+        writer.Save(Path.Combine(game.AddModel("two", Game.Model("scale-two", "Hazard suit")), "model.sqpm"));
         var log = Game.CaptureLog();
         var player = game.StartRound();
         foreach (var suit in new[] { Green, Hazard, Green, Hazard })
             UnlockableSuit.SwitchSuitForPlayer(player, suit, false);
         Assert.Single(Regex.Matches(log.ToString(), "Built model scale-one"));
         Assert.Single(Regex.Matches(log.ToString(), "Built model scale-two"));
-        var scale = player.GetComponent<SquadModel001>().replacementModel.transform.localScale.x;
+        var two = player.GetComponent<SquadModel001>();
+        var scale = two.replacementModel.transform.localScale.x;
+        Assert.Equal(0.1f, FeetHeight(two.replacementModel), 4);
 
-        File.WriteAllText(game.ConfigFile, File.ReadAllText(game.ConfigFile).Replace("ModelScale = 1", "ModelScale = 2"));
+        File.WriteAllText(game.ConfigFile, File.ReadAllText(game.ConfigFile).Replace("ModelScale = 1", "ModelScale = 2")
+                                                                              .Replace("FirstPersonArms = true", "FirstPersonArms = false"));
+        // As after a restart, the model is built again, now with the new settings.
+        UnityEngine.Object.Destroy(GameObject.Find("SquadModel_scale-two"));
         player = game.StartRound();
         UnlockableSuit.SwitchSuitForPlayer(player, Hazard, false);
-        Assert.Equal(2 * scale, player.GetComponent<SquadModel001>().replacementModel.transform.localScale.x, 5);
+        two = player.GetComponent<SquadModel001>();
+        Assert.Equal(2 * scale, two.replacementModel.transform.localScale.x, 5);
+        Assert.Equal(0.1f, FeetHeight(two.replacementModel), 4);
+        Assert.Null(two.replacementViewModel);
+        Assert.True(player.thisPlayerModelArms.enabled);
     }
 
     [Fact]
