@@ -49,9 +49,8 @@ public class DressPlayerTests
         Assert.Equal(1, skinned.sharedMesh.subMeshCount);
 
         var lc = LcRestPose.FromRenderer(player.thisPlayerModel);
-        var bones = copy.GetComponentsInChildren<Transform>(true).ToDictionary(t => t.name);
         Vector3 Segment(string from, string to)
-            => copy.transform.InverseTransformPoint(bones[to].position) - copy.transform.InverseTransformPoint(bones[from].position);
+            => copy.transform.InverseTransformPoint(Bone(copy, to)) - copy.transform.InverseTransformPoint(Bone(copy, from));
         AssertSameDirection(lc.Position("shin.L") - lc.Position("thigh.L"), Segment("Bip01_L_Thigh", "Bip01_L_Calf"));
         AssertSameDirection(lc.Position("arm.L_lower") - lc.Position("arm.L_upper"), Segment("Bip01_L_UpperArm", "Bip01_L_Forearm"));
 
