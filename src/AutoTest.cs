@@ -240,6 +240,8 @@ namespace SquadPlayermodels
             }
 
             var camGo = new GameObject("AutoTestCamera");
+            RenderTexture? rt = null;
+            Texture2D? tex = null;
             try
             {
                 camGo.transform.position = pivot + dir * distance + Vector3.up * (0.08f * modelScale);
@@ -264,13 +266,13 @@ namespace SquadPlayermodels
                 }
 
                 cam.cullingMask = mask;
-                var rt = new RenderTexture(960, 1080, 24, RenderTextureFormat.ARGB32);
+                rt = new RenderTexture(960, 1080, 24, RenderTextureFormat.ARGB32);
                 cam.targetTexture = rt;
                 cam.Render();
 
                 var prev = RenderTexture.active;
                 RenderTexture.active = rt;
-                var tex = new Texture2D(960, 1080, TextureFormat.RGB24, false);
+                tex = new Texture2D(960, 1080, TextureFormat.RGB24, false);
                 tex.ReadPixels(new Rect(0, 0, 960, 1080), 0, 0);
                 tex.Apply();
                 // RenderTexture.active is restored right after ReadPixels so later rendering is
@@ -278,8 +280,6 @@ namespace SquadPlayermodels
                 RenderTexture.active = prev;
                 File.WriteAllBytes(Path.Combine(_outDir, $"{name}.png"), tex.EncodeToPNG());
                 cam.targetTexture = null;
-                Object.Destroy(tex);
-                rt.Release();
             }
             catch (System.Exception e)
             {
@@ -289,9 +289,15 @@ namespace SquadPlayermodels
             }
             finally
             {
-                // This runs even when rendering throws, so the temporary camera never lingers and
-                // the hidden renderers are always turned back on.
+                // This runs even when rendering throws, so the temporary camera and textures never
+                // linger and the hidden renderers are always turned back on.
                 Object.Destroy(camGo);
+                if (tex != null) Object.Destroy(tex);
+                if (rt != null)
+                {
+                    rt.Release();
+                    Object.Destroy(rt);
+                }
                 foreach (var r in hidden)
                 {
                     r.enabled = true;

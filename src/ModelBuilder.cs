@@ -441,6 +441,7 @@ internal static class ModelBuilder
         if (!ImageConversion.LoadImage(tex, File.ReadAllBytes(path)))
         {
             Plugin.Log.LogError($"Could not load texture {path}");
+            Object.Destroy(tex);
             // A failed load is not cached, so the file is retried each time it is requested.
             return Texture2D.whiteTexture;
         }
