@@ -117,21 +117,21 @@ public abstract class SquadBodyReplacement : BodyReplacementBase
     {
         // Keyed by bone name. When names repeat, the first bone with that name is used, and null
         // bones are skipped.
-        var mine = pr.bones.Where(b => b != null).GroupBy(b => b.name).ToDictionary(g => g.Key, g => g.First());
-        var themSum = 0f; var thisSum = 0f;
+        var playerBones = pr.bones.Where(b => b != null).GroupBy(b => b.name).ToDictionary(g => g.Key, g => g.First());
+        var restSum = 0f; var worldSum = 0f;
         foreach (var (a, b) in new[] { ("thigh.L", "shin.L"), ("shin.L", "foot.L"), ("thigh.R", "shin.R"),
                                        ("shin.R", "foot.R"), ("arm.L_upper", "arm.L_lower"), ("arm.R_upper", "arm.R_lower"),
                                        ("spine.001", "spine.002") })
         {
             // Only pairs present in both skeletons count toward the ratio, so a missing bone drops
             // that segment instead of skewing the sum.
-            if (!lc.Has(a) || !lc.Has(b) || !mine.ContainsKey(a) || !mine.ContainsKey(b)) continue;
-            themSum += (lc.Position(b) - lc.Position(a)).magnitude;
-            thisSum += (mine[b].position - mine[a].position).magnitude;
+            if (!lc.Has(a) || !lc.Has(b) || !playerBones.ContainsKey(a) || !playerBones.ContainsKey(b)) continue;
+            restSum += (lc.Position(b) - lc.Position(a)).magnitude;
+            worldSum += (playerBones[b].position - playerBones[a].position).magnitude;
         }
         // For example, segments totalling 3.0 world units against 2.0 rest units give 1.5. When no
         // pair could be measured, the renderer's vertical world scale is used instead.
-        return themSum > 0 ? thisSum / themSum : pr.transform.lossyScale.y;
+        return restSum > 0 ? worldSum / restSum : pr.transform.lossyScale.y;
     }
 }
 
