@@ -207,11 +207,7 @@ internal static class ModelBuilder
         skinned.bones = bones;
         skinned.rootBone = Squad(HumanBodyBones.Hips);
         skinned.sharedMaterials = visible.Select(s =>
-        {
-            return mats.TryGetValue(file.SubmeshMaterials[s], out MaterialDefinition md)
-                ? CreateMaterial(def, md, playerRenderer.sharedMaterial)
-                : CreateMaterial(def, null, playerRenderer.sharedMaterial);
-        }).ToArray();
+            CreateMaterial(def, mats.GetValueOrDefault(file.SubmeshMaterials[s]), playerRenderer.sharedMaterial)).ToArray();
         // Kept off until the template is instantiated; updating when offscreen avoids culling from
         // bounds that do not follow the animated pose.
         skinned.updateWhenOffscreen = true;
@@ -347,7 +343,7 @@ internal static class ModelBuilder
     // model does not use are cleared before its own textures are applied.
     // ---------------------------------------------------------------
 
-    private static Material CreateMaterial(ModelDefinition def, MaterialDefinition md, Material playerMaterial)
+    private static Material CreateMaterial(ModelDefinition def, MaterialDefinition? md, Material playerMaterial)
     {
         // Copying keeps the player's HDRP shader and settings, so anything not reset here carries
         // over from the player material.
