@@ -18,12 +18,12 @@ public sealed class SquadModelInfo : MonoBehaviour
     /// <summary>Bind-pose head height in this model's own meters.</summary>
     public float HeadHeight;
 
-    /// <summary>Distance from the model root to the chest-out hip pivot, along IK-up, in its own meters.</summary>
+    /// <summary>Hips height above the midpoint of the feet, along the LC up axis, in this model's own meters.</summary>
     public float HipsHeight;
 }
 
 /// <summary>
-/// Common base of the <see cref="SquadModel000"/>..<see cref="SquadModel092"/>
+/// Common base of the <see cref="SquadModel000"/>..<see cref="SquadModel127"/>
 /// classes. Each one serves the loaded model at its own slot, so the game can hand each a
 /// suit to drive; the asset build is shared and cached per model.
 /// </summary>
